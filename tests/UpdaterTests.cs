@@ -31,10 +31,11 @@ public class UpdaterTests
 
     private static string Sha(string text) { using (SHA256 sha = SHA256.Create()) return Updater.Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(text))); }
 
-    private static byte[] Sign(string manifest)
+    private static byte[] Sign(string manifest) { return FeedScript("sign", Encoding.UTF8.GetBytes(manifest)); }
+
+    private static byte[] FeedScript(string arguments, byte[] input)
     {
-        return Run("python3", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/feed.py") + "\" sign",
-            Encoding.UTF8.GetBytes(manifest));
+        return Run("python3", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/feed.py") + "\" " + arguments, input);
     }
 
     private static byte[] Run(string file, string arguments, byte[] input)
@@ -52,15 +53,13 @@ public class UpdaterTests
         }
     }
 
-    /// <summary>Lays out a V3 release in the feed and makes it the latest.</summary>
+    /// <summary>Publishes a V3 release with stubs/feed.py and makes it the latest.</summary>
     private static void Publish(long number, string exe, string pck)
     {
-        string dir = Path.Combine(Feed, "releases", number.ToString());
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "Sternum.exe"), exe);
-        File.WriteAllText(Path.Combine(dir, "Sternum.pck"), pck);
-        File.WriteAllBytes(Path.Combine(Feed, "latest.manifest"), Sign(string.Join("\n", "STERNUM-WINDOWS-X64-V3",
-            number, exe.Length, Sha(exe), pck.Length, Sha(pck))));
+        string exeFile = Path.Combine(Feed, "game.exe"), pckFile = Path.Combine(Feed, "game.pck");
+        File.WriteAllText(exeFile, exe);
+        File.WriteAllText(pckFile, pck);
+        FeedScript("publish \"" + Feed + "\" " + number + " V3 \"" + exeFile + "\" \"" + pckFile + "\"", new byte[0]);
     }
 
     private Release Update() { return Updater.Update(statuses.Add, progress.Add); }

@@ -4,6 +4,7 @@
 cd "$(dirname "$0")/.."
 tmp=$(mktemp -d) port=8444 out=tests/bin/Release/net48
 dotnet build tests -c Release -v q -nologo || exit 1
+cp src/App.config $out/Launcher.Tests.exe.config
 python3 stubs/feed.py configure $out/Launcher.Tests.exe.config $port
 mkdir -p $tmp/feed
 python3 stubs/feed.py serve $tmp/feed $port 2>/dev/null & server=$!
