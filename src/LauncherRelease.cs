@@ -11,7 +11,6 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
-using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Cache;
@@ -19,8 +18,6 @@ using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading;
-using System.Windows.Forms;
 
 /// <summary>
 /// Holds the fields of one verified manifest. Envelope keeps the raw signed bytes so Update can
